@@ -451,9 +451,10 @@ namespace BreakRecorderViewer
             Text.Anchor = TextAnchor.MiddleRight;
             GUI.color = HelixTextNormal;
             int totalCount = LogLoader.LoadedEntries.Count;
-            // Uses the list's bottom-up numbering against the full loaded count; example: with 200
-            // entries and index 0 it shows 200:200, and with no selection it shows 0.
-            int currentSelVal = _selectedLogIndex != -1 ? (totalCount - _selectedLogIndex) : 0;
+            // The selected entry's own bottom-up number in the loaded list, as its row shows with no
+            // filter, against the full loaded count; example: with 200 entries and the newest selected
+            // it shows 200:200 under any filter, and with no selection it shows 0.
+            int currentSelVal = _selectedLogIndex != -1 ? (totalCount - LogLoader.LoadedEntries.IndexOf(_selectedEntry!)) : 0;
             // The encoding text is fixed and does not come from the file.
             string encStr = $"{currentSelVal}:{totalCount}  |  UTF-8";
             Widgets.Label(encRect, encStr);
