@@ -35,11 +35,17 @@ static class Play
             Event.current = e;
             new UIRoot_Play().UIRootOnGUI();
         }
-        for (int i = 0; i < 100 && LogLoader.IsLoading; i++) Thread.Sleep(50);
-        Assert.False(LogLoader.IsLoading);
+        WaitForLoad();
         Event.current = new Event { type = EventType.Repaint };
         new UIRoot_Play().UIRootOnGUI();
         return Output.ToString().Substring(start);
+    }
+
+    /// <summary>Waits at most 5 s for a background load to end.</summary>
+    public static void WaitForLoad()
+    {
+        for (int i = 0; i < 100 && LogLoader.IsLoading; i++) Thread.Sleep(50);
+        Assert.False(LogLoader.IsLoading);
     }
 
     public static string Key(KeyCode key, bool control = false) => Send(new Event { type = EventType.KeyDown, keyCode = key, control = control });

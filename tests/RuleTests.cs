@@ -55,7 +55,7 @@ public class RuleTests
         static void LoadAndWait(string path)
         {
             LogLoader.LoadFileAsync(path);
-            for (int i = 0; i < 100 && LogLoader.IsLoading; i++) Thread.Sleep(50);
+            Play.WaitForLoad();
         }
         LoadAndWait(Path.Combine(Play.Mods, "missing.jsonl"));
         Assert.Equal("File not found.", LogLoader.LoadingStatus);
