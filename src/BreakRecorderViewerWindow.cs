@@ -171,9 +171,10 @@ namespace BreakRecorderViewer
                 foreach (LogSourceFile file in LogLoader.AvailableFiles)
                 {
                     // Choosing a file clears the selection before loading; if a load is still
-                    // running, LoadFileAsync returns without loading the new file.
+                    // running, the choice is ignored and the active file stays as it was.
                     options.Add(new FloatMenuOption(file.ToString()!, delegate
                     {
+                        if (LogLoader.IsLoading) return;
                         _activeFile = file;
                         _selectedEntry = null;
                         _selectedLogIndex = -1;

@@ -277,8 +277,8 @@ namespace BreakRecorderViewer
                     // 1. Calculate total line count quickly to track scanning progress
                     int totalLines = 0;
                     // The first pass only counts lines, giving the denominator for progress and
-                    // the list capacity.
-                    using (var reader = new StreamReader(filePath))
+                    // the list capacity; like the second, it lets another process keep writing.
+                    using (var reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         while (reader.ReadLine() != null) totalLines++;
                     }

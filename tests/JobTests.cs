@@ -66,6 +66,14 @@ public class JobTests
         Assert.Contains("\"Logs/pawn_events.jsonl\"", screen);
         Assert.Contains("\"Unknown severity stays info\"", screen);
         Assert.Equal("Pawn downed", LogLoader.LoadedEntries[1].Message);
+
+        // A file chosen while a load still runs is not loaded, so the active file stays.
+        string big = Path.GetTempFileName();
+        File.WriteAllLines(big, Enumerable.Repeat("{}", 100000));
+        screen = Play.Click(screen, "[Pawn Tracker] pawn_events.jsonl");
+        LogLoader.LoadFileAsync(big);
+        Assert.Contains("\"Logs/pawn_events.jsonl\"", Play.Click(screen, "[Core Logic] core_logic.jsonl"));
+        File.Delete(big);
     }
 
     [Fact]

@@ -63,9 +63,12 @@ public class RuleTests
         Assert.Equal("Log file is empty.", LogLoader.LoadingStatus);
         Assert.Empty(LogLoader.LoadedEntries);
 
-        LogLoader.LoadFileAsync(Path.Combine(Play.Mods, "Break_Recorder_Core_Logic", "Logs", "core_logic.jsonl"));
+        string big = Path.GetTempFileName();
+        File.WriteAllLines(big, Enumerable.Repeat("{}", 100000));
+        LogLoader.LoadFileAsync(big);
         LoadAndWait(Path.Combine(Play.Mods, "Break_Recorder_Pawn_Tracker", "Logs", "pawn_events.jsonl"));
-        Assert.Equal(("Success", 7), (LogLoader.LoadingStatus, LogLoader.LoadedEntries.Count));
+        Assert.Equal(("Success", 100000), (LogLoader.LoadingStatus, LogLoader.LoadedEntries.Count));
+        File.Delete(big);
     }
 
     [Fact]
