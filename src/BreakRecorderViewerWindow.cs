@@ -76,7 +76,7 @@ namespace BreakRecorderViewer
         /// <summary>
         /// Takes the folder of this mod; discovery searches that folder's parent.
         /// </summary>
-        public BreakRecorderViewerWindow(string modRoot) : base()
+        public BreakRecorderViewerWindow(string modRoot)
         {
             // Stored in a static so the "No logs found" menu option can repeat discovery with the
             // same root.
@@ -172,7 +172,7 @@ namespace BreakRecorderViewer
                 {
                     // Choosing a file clears the selection before loading; if a load is still
                     // running, the choice is ignored and the active file stays as it was.
-                    options.Add(new FloatMenuOption(file.ToString()!, delegate
+                    options.Add(new FloatMenuOption(file.ToString(), delegate
                     {
                         if (LogLoader.IsLoading) return;
                         _activeFile = file;
@@ -367,7 +367,7 @@ namespace BreakRecorderViewer
             GUI.color = dotColor;
             Text.Font = GameFont.Small;
             // The enum name in capitals, for example "ERROR".
-            Widgets.Label(new Rect(padding, curY, contentWidth, lineH), $"SEVERITY LEVEL: {_selectedEntry.Severity!.ToString()!.ToUpper()}");
+            Widgets.Label(new Rect(padding, curY, contentWidth, lineH), $"SEVERITY LEVEL: {_selectedEntry.Severity.ToString().ToUpper()}");
             curY += lineH + 5f;
 
             // Category & Source
