@@ -41,8 +41,8 @@ namespace BreakRecorderViewer
         /// <summary>
         /// Text colours: normal text for content, muted for labels and metadata.
         /// </summary>
-        private static readonly Color HelixTextNormal = new Color(0.85f, 0.82f, 0.88f); // #d9d1e0 - Crisp text
-        private static readonly Color HelixTextMuted = new Color(0.55f, 0.52f, 0.58f); // #8c8594 - Muted metadata
+        internal static readonly Color HelixTextNormal = new Color(0.85f, 0.82f, 0.88f); // #d9d1e0 - Crisp text
+        internal static readonly Color HelixTextMuted = new Color(0.55f, 0.52f, 0.58f); // #8c8594 - Muted metadata
 
         // Severity accents
         private static readonly Color SeverityColorInfo = new Color(0.52f, 0.78f, 0.55f); // Green

@@ -42,11 +42,11 @@ namespace BreakRecorderViewer
         public override void DoSettingsWindowContents(Rect inRect)
         {
             Text.Font = GameFont.Medium;
-            GUI.color = new Color(0.85f, 0.82f, 0.88f);
+            GUI.color = BreakRecorderViewerWindow.HelixTextNormal;
             Widgets.Label(new Rect(inRect.x, inRect.y, inRect.width, 36f), "Break Recorder: Viewer");
 
             Text.Font = GameFont.Small;
-            GUI.color = new Color(0.55f, 0.52f, 0.58f);
+            GUI.color = BreakRecorderViewerWindow.HelixTextMuted;
             string desc = "An interactive, high-performance in-game diagnostic dashboard inspired by the Helix terminal editor. Reads your asynchronous JSONL telemetry logs in real-time from active Break Recorder modules.";
             // The description is measured so the button can sit just below it.
             float descHeight = Text.CalcHeight(desc, inRect.width - 20f);
